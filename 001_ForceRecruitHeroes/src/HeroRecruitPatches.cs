@@ -16,11 +16,11 @@ namespace ForceRecruitHeroes
         /// PartyScreenLogic.IsPrisonerRecruitable 后置：
         ///   对右侧俘虏名单中的 Hero 强制返回可征召；普通兵种不动。
         /// </summary>
-        internal static void IsPrisonerRecruitable_Postfix(PartyScreenLogic.TroopType troopType, CharacterObject character, PartyScreenLogic.PartyRosterSide side, ref bool __result)
+        internal static void IsPrisonerRecruitable_Postfix(PartyScreenLogic __instance, PartyScreenLogic.TroopType troopType, CharacterObject character, PartyScreenLogic.PartyRosterSide side, ref bool __result)
         {
-            // Only heroes that vanilla rejects get here; ordinary troops and heroes vanilla
-            // already allows leave the result untouched.
-            if (__result || character == null || !character.IsHero)
+            // Only heroes that vanilla rejects on the main party's screen get here; ordinary troops,
+            // other parties' screens and heroes vanilla already allows leave the result untouched.
+            if (__result || !IsHeroPrisonerOfPlayer(__instance, character))
             {
                 return;
             }

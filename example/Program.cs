@@ -59,11 +59,16 @@ foreach (CharacterObject troop in new[] { looter, wanderer.CharacterObject, bert
 {
     Console.WriteLine($"{troop}: recruitable {screen.IsPrisonerRecruitable(TroopType.Prisoner, troop, PartyRosterSide.Right)}, amount {screen.GetTroopRecruitableAmount(troop)}");
 }
-foreach (Hero hero in new[] { wanderer, bertram })
-{
-    screen.RecruitPrisoner(new PartyCommand { Character = hero.CharacterObject, RosterSide = PartyRosterSide.Right, TotalNumber = 1 });
-    Console.WriteLine($"Recruited {hero}: member {party.MemberRoster.Contains(hero.CharacterObject)}, {hero.HeroState}, clan {hero.Clan}, companion {hero.IsPlayerCompanion}");
-}
+Recruit(wanderer);
+screen.Reset();
+Console.WriteLine("Cancelled the screen");
+PrintRecruit(wanderer);
+Recruit(wanderer);
+Recruit(bertram);
+screen.DoneLogic();
+Console.WriteLine("Confirmed the screen");
+PrintRecruit(wanderer);
+PrintRecruit(bertram);
 Console.WriteLine($"{castle} owned by {castle.OwnerClan}; {village} owned by {village.OwnerClan}");
 
 Console.WriteLine("\n== Clan screen");
@@ -91,6 +96,17 @@ static Clan NewClan(string name, string leaderName, Kingdom kingdom)
     var clan = new Clan(name, 3) { Kingdom = kingdom };
     clan.Leader = new Hero(leaderName) { Clan = clan };
     return clan;
+}
+
+void Recruit(Hero hero)
+{
+    screen.RecruitPrisoner(new PartyCommand { Character = hero.CharacterObject, RosterSide = PartyRosterSide.Right, TotalNumber = 1 });
+    Console.WriteLine($"Recruit {hero}");
+}
+
+void PrintRecruit(Hero hero)
+{
+    Console.WriteLine($"  {hero}: member {party.MemberRoster.Contains(hero.CharacterObject)}, {hero.HeroState}, clan {hero.Clan?.ToString() ?? "-"}, companion {hero.IsPlayerCompanion}");
 }
 
 void PrintRows()

@@ -35,7 +35,15 @@ namespace Tests
             Assert.True(screen.IsPrisonerRecruitable(TroopType.Prisoner, hero.CharacterObject, PartyRosterSide.Right));
             Assert.Equal(1, screen.GetTroopRecruitableAmount(hero.CharacterObject));
 
+            // A cancelled screen leaves the hero as it was.
             Recruit(screen, hero.CharacterObject);
+            screen.Reset();
+            Assert.True(MainParty.PrisonRoster.Contains(hero.CharacterObject));
+            Assert.True(hero.IsPrisoner);
+            Assert.Null(hero.Clan);
+
+            Recruit(screen, hero.CharacterObject);
+            screen.DoneLogic();
             Assert.True(MainParty.MemberRoster.Contains(hero.CharacterObject));
             Assert.False(MainParty.PrisonRoster.Contains(hero.CharacterObject));
             Assert.Equal(Hero.CharacterStates.Active, hero.HeroState);
@@ -71,6 +79,7 @@ namespace Tests
             Assert.False(screen.IsPrisonerRecruitable(TroopType.Prisoner, held.CharacterObject, PartyRosterSide.Right));
             Assert.Equal(0, screen.GetTroopRecruitableAmount(held.CharacterObject));
             Recruit(screen, held.CharacterObject);
+            screen.DoneLogic();
             Assert.True(holder.PrisonRoster.Contains(held.CharacterObject));
             Assert.Null(held.Clan);
         }
@@ -120,7 +129,9 @@ namespace Tests
             Hero leader = clan.Leader;
             MainParty.PrisonRoster.AddToCounts(leader.CharacterObject, 1);
             leader.ChangeState(Hero.CharacterStates.Prisoner);
-            Recruit(new PartyScreenLogic(MainParty), leader.CharacterObject);
+            var screen = new PartyScreenLogic(MainParty);
+            Recruit(screen, leader.CharacterObject);
+            screen.DoneLogic();
         }
 
         [Fact]
@@ -158,7 +169,7 @@ namespace Tests
             {
                 Console.SetOut(console);
             }
-            foreach (string target in new[] { "IsPrisonerRecruitable", "GetTroopRecruitableAmount", "RecruitPrisoner" })
+            foreach (string target in new[] { "IsPrisonerRecruitable", "GetTroopRecruitableAmount", "RecruitPrisoner", "DoneLogic" })
             {
                 Assert.Contains("[ForceRecruitHeroes] 已注入：PartyScreenLogic." + target, output.ToString());
             }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Actions;
@@ -12,6 +14,10 @@ namespace ForceRecruitHeroes
     /// </summary>
     internal static class HeroRecruitPatches
     {
+        // Recruit commands per screen, the latest per character, kept until the screen is confirmed.
+        private static readonly ConditionalWeakTable<PartyScreenLogic, Dictionary<CharacterObject, PartyScreenLogic.PartyCommand>> PendingRecruits =
+            new ConditionalWeakTable<PartyScreenLogic, Dictionary<CharacterObject, PartyScreenLogic.PartyCommand>>();
+
         /// <summary>
         /// PartyScreenLogic.IsPrisonerRecruitable 后置：
         ///   对右侧俘虏名单中的 Hero 强制返回可征召；普通兵种不动。
@@ -85,6 +91,31 @@ namespace ForceRecruitHeroes
         }
 
         /// <summary>
+        /// 后置补丁：记下征召命令。取消界面时名单会还原，故待界面确认后再处理。
+        /// </summary>
+        internal static void RecruitPrisoner_RecordPostfix(PartyScreenLogic __instance, PartyScreenLogic.PartyCommand command)
+        {
+            PendingRecruits.GetOrCreateValue(__instance)[command.Character] = command;
+        }
+
+        /// <summary>
+        /// PartyScreenLogic.DoneLogic 后置：界面确认后，对记下的征召逐一执行 RecruitPrisoner_Postfix。
+        /// </summary>
+        internal static void DoneLogic_Postfix(PartyScreenLogic __instance, bool __result)
+        {
+            if (!__result || !PendingRecruits.TryGetValue(__instance, out var commands))
+            {
+                return;
+            }
+
+            PendingRecruits.Remove(__instance);
+            foreach (PartyScreenLogic.PartyCommand command in commands.Values)
+            {
+                RecruitPrisoner_Postfix(__instance, command);
+            }
+        }
+
+        /// <summary>
         /// 征召确认后将 Hero 并入己方主队并解除俘虏状态，必要时转入玩家家族。
         /// </summary>
         internal static void RecruitPrisoner_Postfix(PartyScreenLogic __instance, PartyScreenLogic.PartyCommand command)
@@ -100,8 +131,8 @@ namespace ForceRecruitHeroes
                 return;
             }
 
-            // Act only if the original method placed the character in member roster 1. Otherwise
-            // the recruit is treated as not having happened.
+            // Act only if the character is in member roster 1 when the screen is confirmed. Otherwise
+            // (the game refused the recruit, or the screen was reset) it is treated as not having happened.
             if (!__instance.MemberRosters[1].Contains(character))
             {
                 return;

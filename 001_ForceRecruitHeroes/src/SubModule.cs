@@ -86,8 +86,15 @@ namespace ForceRecruitHeroes
 
             Patch(AccessTools.Method(logicType, "RecruitPrisoner"),
                 AccessTools.Method(patches, "RecruitPrisoner_Prefix"),
-                AccessTools.Method(patches, "RecruitPrisoner_Postfix"),
+                AccessTools.Method(patches, "RecruitPrisoner_RecordPostfix"),
                 "PartyScreenLogic.RecruitPrisoner");
+
+            // A recruit changes the hero's party, state, clan and fiefs only once the screen is
+            // confirmed, so a cancelled screen leaves them as they were.
+            Patch(AccessTools.Method(logicType, "DoneLogic"),
+                null,
+                AccessTools.Method(patches, "DoneLogic_Postfix"),
+                "PartyScreenLogic.DoneLogic");
         }
 
         private void Patch(System.Reflection.MethodInfo target, System.Reflection.MethodInfo prefix, System.Reflection.MethodInfo postfix, string label)

@@ -1,6 +1,6 @@
 // Stand-in of the game (TaleWorlds.CampaignSystem.Party): parties and the party screen's logic, with the
-// game's own recruiting rules. The three PartyScreenLogic methods that a module patches keep the
-// parameter names that its patches bind, and are never inlined.
+// game's own recruiting rules. The PartyScreenLogic methods that a module patches keep the parameter
+// names that its patches bind, and are never inlined.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TaleWorlds.CampaignSystem.Roster;
@@ -57,7 +57,12 @@ namespace TaleWorlds.CampaignSystem.Party
             RightOwnerParty = rightParty.Party;
             MemberRosters = new[] { new TroopRoster(), rightParty.MemberRoster };
             PrisonerRosters = new[] { new TroopRoster(), rightParty.PrisonRoster };
+            _openingMembers = rightParty.MemberRoster.GetTroopRoster();
+            _openingPrisoners = rightParty.PrisonRoster.GetTroopRoster();
         }
+
+        private readonly List<TroopRosterElement> _openingMembers;
+        private readonly List<TroopRosterElement> _openingPrisoners;
 
         public PartyBase RightOwnerParty { get; }
         public TroopRoster[] MemberRosters { get; }
@@ -89,6 +94,32 @@ namespace TaleWorlds.CampaignSystem.Party
             CurrentData.RightRecruitableData[command.Character] = amount - command.TotalNumber;
             PrisonerRosters[1].AddToCounts(command.Character, -command.TotalNumber);
             MemberRosters[1].AddToCounts(command.Character, command.TotalNumber);
+        }
+
+        /// <summary>Cancelling or resetting the screen: its party's rosters go back to how the screen opened.</summary>
+        public void Reset()
+        {
+            Restore(MemberRosters[1], _openingMembers);
+            Restore(PrisonerRosters[1], _openingPrisoners);
+        }
+
+        /// <summary>Confirms the screen, whose changes the rosters already hold; the stand-in has no rule that keeps it open.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool DoneLogic()
+        {
+            return true;
+        }
+
+        private static void Restore(TroopRoster roster, List<TroopRosterElement> opening)
+        {
+            foreach (TroopRosterElement element in roster.GetTroopRoster())
+            {
+                roster.AddToCounts(element.Character, -element.Number);
+            }
+            foreach (TroopRosterElement element in opening)
+            {
+                roster.AddToCounts(element.Character, element.Number);
+            }
         }
 
         private int RecruitableAmount(CharacterObject character)

@@ -156,7 +156,7 @@ namespace ForceRecruitHeroes
             // 俘虏的原阵营归属并不满足“属于玩家阵营”的条件，需显式归队
             Clan oldClan = hero.Clan;
             Kingdom oldKingdom = oldClan?.Kingdom;
-            bool wasKingdomLeader = oldClan != null && oldClan.Leader == hero;
+            bool wasClanLeader = oldClan != null && oldClan.Leader == hero;
             Clan playerClan = Clan.PlayerClan;
             // False when the hero is already in the player clan; then neither the clan switch nor
             // the fief handover runs.
@@ -165,7 +165,7 @@ namespace ForceRecruitHeroes
             if (switchedClan)
             {
                 // 家族首领以伴侣身份收编，其余英雄直接切换所属家族
-                if (wasKingdomLeader)
+                if (wasClanLeader)
                 {
                     AddCompanionAction.Apply(playerClan, hero);
                 }
@@ -177,7 +177,7 @@ namespace ForceRecruitHeroes
 
             // 若家族首领被征召：离开的家族若仍留有领地，会让所属王国陷入被拒绝的
             // 首领选举死循环；此时将领地交由新任首领管理。
-            if (wasKingdomLeader && switchedClan)
+            if (wasClanLeader && switchedClan)
             {
                 HandBackFiefs(oldClan, oldKingdom, hero);
             }

@@ -42,9 +42,8 @@ namespace CompanionTweaks
                 return false;
             }
 
-            Clan clan = Clan.PlayerClan;
             ClearCompanionIdentity(hero);
-            hero.Clan = clan;
+            hero.Clan = Clan.PlayerClan;
             return true;
         }
 

@@ -199,7 +199,7 @@ namespace ForceRecruitHeroes
             }
 
             // 先收集旧家族直接持有的要塞类领地，再逐一变更所有者，避免遍历时修改集合
-            var fortifications = new System.Collections.Generic.List<Settlement>();
+            var fortifications = new List<Settlement>();
             // Only fortifications the old clan owns directly are moved. Other settlements are left
             // as they are.
             foreach (Settlement settlement in oldClan.Settlements)
